@@ -12,6 +12,14 @@ using Verse;
 
 namespace Mature_Moelotl
 {
+    public enum BlackMutationVisualMode
+    {
+        Auto,
+        HumanHeadHumanBody,
+        AxolotlHeadSalamanderBody,
+        SalamanderHeadSalamanderBodyNoHair
+    }
+
     public class BlackMutationMod : Mod
     {
         /// <summary>
