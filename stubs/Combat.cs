@@ -376,7 +376,7 @@ namespace RimWorld
 
     public class Verb_CastAbilityJump : Verb_CastAbility
     {
-        public virtual ThingDef JumpFlyerDef => DefDatabase<ThingDef>.GetNamed("PawnFlyer");
+        public virtual ThingDef JumpFlyerDef => verbProps.spawnDef ?? DefDatabase<ThingDef>.GetNamed("PawnFlyer");
 
         protected override bool TryCastShot() =>
             JumpUtility.DoJump(CasterPawn, currentTarget, ReloadableCompSource, verbProps, ability, currentTarget, JumpFlyerDef);

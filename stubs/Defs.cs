@@ -133,6 +133,7 @@ namespace Verse
         public Type verbClass = typeof(Verb_CastAbility);
         public float range = 10f;
         public ThingDef defaultProjectile;
+        public ThingDef spawnDef;
         public DamageDef meleeDamageDef;
         public float meleeDamageBaseAmount = 10f;
     }
