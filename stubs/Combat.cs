@@ -269,6 +269,24 @@ namespace RimWorld
         public virtual bool AICanTargetNow(LocalTargetInfo target) => true;
     }
 
+    public class CompProperties_AbilityGiveHediff : CompProperties_AbilityEffect
+    {
+        public HediffDef hediffDef;
+        public bool onlyApplyToSelf;
+        public CompProperties_AbilityGiveHediff() { compClass = typeof(CompAbilityEffect_GiveHediff); }
+    }
+
+    /// <summary>Gives the hediff to the caster (onlyApplyToSelf) or to the target pawn.</summary>
+    public class CompAbilityEffect_GiveHediff : CompAbilityEffect
+    {
+        public override void Apply(LocalTargetInfo target, LocalTargetInfo dest)
+        {
+            CompProperties_AbilityGiveHediff giveProps = (CompProperties_AbilityGiveHediff)props;
+            Pawn pawn = giveProps.onlyApplyToSelf ? parent.pawn : target.Pawn;
+            pawn?.health.AddHediff(giveProps.hediffDef);
+        }
+    }
+
     public class Ability : IExposable, ILoadReferenceable
     {
         public Pawn pawn;
