@@ -23,7 +23,7 @@ namespace Mature_Moelotl.Tests
             Assert.Contains("Pawn_MeleeVerbs.TryMeleeAttack", patched);
             Assert.Contains("Pawn.Kill", patched);
             Assert.IsType<BlackMutationMod>(StandInGame.Mods.Single());
-            Assert.Empty(Log.Entries.Where(e => e.StartsWith("Error")));
+            Assert.DoesNotContain(Log.Entries, e => e.StartsWith("Error"));
         }
     }
 }
