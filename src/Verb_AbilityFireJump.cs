@@ -133,8 +133,9 @@ namespace Mature_Moelotl
 
         private static void DoFireExplosion(IntVec3 center, Pawn pawn, int damageAmount, float radius, float chanceToStartFire)
         {
-            // A pawn with no map or an invalid centre skips the explosion altogether.
-            if (pawn?.Map == null || !center.IsValid)
+            // A pawn held on no map (in flight it is held by the flyer) or an invalid centre skips
+            // the explosion altogether.
+            if (pawn?.MapHeld == null || !center.IsValid)
             {
                 return;
             }
@@ -145,7 +146,7 @@ namespace Mature_Moelotl
             var ignore = new System.Collections.Generic.List<Thing> { pawn };
             if (pawn.Faction != null)
             {
-                foreach (var item in pawn.Map.mapPawns.AllPawnsSpawned)
+                foreach (var item in pawn.MapHeld.mapPawns.AllPawnsSpawned)
                 {
                     if (item != null && item.Faction == pawn.Faction)
                     {
@@ -159,7 +160,7 @@ namespace Mature_Moelotl
             // faction out of the damage.
             GenExplosion.DoExplosion(
                 center,
-                pawn.Map,
+                pawn.MapHeld,
                 radius,
                 DamageDefOf.Bomb,
                 pawn,

@@ -100,7 +100,7 @@ namespace Verse
             return result;
         }
 
-        /// <summary>Dies: the pawn leaves the map and a corpse holding it takes its place.</summary>
+        /// <summary>Dies: a corpse holding the pawn takes its place on the map or in its holder.</summary>
         public void Kill(DamageInfo? dinfo, Hediff exactCulprit = null)
         {
             if (Dead)
@@ -110,12 +110,22 @@ namespace Verse
             Map map = Map;
             IntVec3 pos = Position;
             health.SetDead();
+            ThingOwner holder = holdingOwner?.GetDirectlyHeldThings();
+            if (map == null && holder == null)
+            {
+                return;
+            }
+            DeSpawn(DestroyMode.KillFinalize);
+            holder?.Remove(this);
+            Corpse corpse = (Corpse)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Corpse"));
+            corpse.InnerPawn = this;
             if (map != null)
             {
-                DeSpawn(DestroyMode.KillFinalize);
-                Corpse corpse = (Corpse)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Corpse"));
-                corpse.InnerPawn = this;
                 GenSpawn.Spawn(corpse, pos, map);
+            }
+            else
+            {
+                holder.TryAdd(corpse);
             }
         }
 

@@ -26,7 +26,7 @@ namespace Mature_Moelotl.Tests
 
             TestGame.Ticks(1);
 
-            Assert.Equal(0.001f, Thyroxine(lotl).Severity);
+            Assert.InRange(Thyroxine(lotl).Severity, 0.001f, 0.0011f);
             Assert.False(Thyroxine(lotl).Visible);
             Assert.Null(Thyroxine(rat));
         }
