@@ -74,6 +74,13 @@ namespace Verse
             allById[thingIDNumber] = this;
         }
 
+        /// <summary>A new game numbers its things from one again.</summary>
+        internal static void ResetIds()
+        {
+            nextThingId = 1;
+            allById.Clear();
+        }
+
         public static Thing FindByLoadId(string id) =>
             id != null && id.StartsWith("Thing_") && allById.TryGetValue(int.Parse(id.Substring(6)), out Thing t) ? t : null;
 

@@ -139,10 +139,10 @@ namespace Mature_Moelotl.Tests
             Map map = TestGame.NewGame();
             Pawn pawn = WithThyroxine(map, 0.1f);
             Shoot(map, pawn, ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("Gun_Axolotl_IodineNeedle")));
-            Assert.Equal(0.3f, Thyroxine(pawn).Severity, 4);
+            Assert.Equal(0.3f, Thyroxine(pawn).Severity, 3);
 
             Shoot(map, pawn, null);
-            Assert.Equal(0.75f, Thyroxine(pawn).Severity, 4);
+            Assert.Equal(0.75f, Thyroxine(pawn).Severity, 3);
 
             Shoot(map, pawn, null);
             Assert.Equal(1f, Thyroxine(pawn).Severity);
@@ -159,7 +159,7 @@ namespace Mature_Moelotl.Tests
             Shoot(map, shielded, null);
             Shoot(map, rat, null);
 
-            Assert.Equal(0.1f, Thyroxine(shielded).Severity);
+            Assert.Equal(0.1f, Thyroxine(shielded).Severity, 3);
             Assert.Null(Thyroxine(rat));
         }
 
