@@ -30,6 +30,8 @@ namespace Verse
         public readonly Selector selector = new Selector();
         public readonly List<GameComponent> components = new List<GameComponent>();
         public readonly List<Alert> alerts = new List<Alert>();
+        /// <summary>Pawns away from every map (say, travelling); the game still ticks them.</summary>
+        public readonly List<Pawn> worldPawns = new List<Pawn>();
 
         /// <summary>Creates every GameComponent and Alert subclass of the loaded assemblies, as the game does.</summary>
         public void Init()
@@ -61,13 +63,17 @@ namespace Verse
     {
         public int TicksGame { get; private set; }
 
-        /// <summary>One game tick: game components, then every spawned thing of every map.</summary>
+        /// <summary>One game tick: game components, world pawns, then every spawned thing of every map.</summary>
         public void DoSingleTick()
         {
             TicksGame++;
             foreach (GameComponent component in Current.Game.components)
             {
                 component.GameComponentTick();
+            }
+            foreach (Pawn pawn in Current.Game.worldPawns.ToList())
+            {
+                pawn.DoTick();
             }
             foreach (Map map in Current.Game.Maps.ToList())
             {

@@ -75,7 +75,7 @@ namespace Verse
             ageTracker.AgeTick();
             stances.stunner.StunHandlerTick();
             health.HealthTick();
-            if (!Dead && Spawned)
+            if (!Dead)
             {
                 abilities.AbilitiesTick();
                 jobs.JobTrackerTick();

@@ -9,13 +9,7 @@ namespace Mature_Moelotl.Tests
 {
     public class BlackAbilityTests
     {
-        private static readonly Faction Raiders = new Faction { name = "Raiders" };
-        private static HediffDef H(string name) => DefDatabase<HediffDef>.GetNamed(name);
         private static ThingDef T(string name) => DefDatabase<ThingDef>.GetNamed(name);
-        private static float Injuries(Pawn p) => p.health.hediffSet.InjurySeverity;
-
-        private static Pawn Hostile(Map map, int x, int z, string kind = "Axolotl_Colonist") =>
-            StandInGame.SpawnPawn(map, kind, new IntVec3(x, 0, z), Raiders, Gender.Male, "Raider" + x + "_" + z);
 
         private static Ability Give(Pawn pawn, string abilityDefName)
         {
@@ -28,21 +22,21 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female);
-            Pawn enemy = Hostile(map, 14, 10);
+            Pawn enemy = TestGame.Hostile(map, 14, 10);
 
             Assert.True(Give(caster, "B_Axolotl_Flower_DeathArray").QueueCastingJob(caster, caster));
             Pawn turret = map.mapPawns.AllPawnsSpawned.Single(p => p.def.defName == "Rat");
             Assert.Equal(caster.Position, turret.Position);
-            Assert.True(turret.health.hediffSet.HasHediff(H("Axolotl_FlowerRingStatic")));
+            Assert.True(turret.health.hediffSet.HasHediff(TestGame.H("Axolotl_FlowerRingStatic")));
 
             Find.Selector.Select(turret);
             Find.Selector.Select(caster);
             Assert.Equal(new object[] { caster }, Find.Selector.SelectedObjects);
 
             TestGame.Ticks(10);
-            Assert.Equal(15f, Injuries(enemy));
+            Assert.Equal(15f, TestGame.Injuries(enemy));
 
-            turret.health.RemoveHediff(turret.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_FlowerRingStatic")));
+            turret.health.RemoveHediff(turret.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_FlowerRingStatic")));
             Assert.True(turret.Destroyed);
         }
 
@@ -51,13 +45,13 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female, 2, 2);
-            Pawn enemy = Hostile(map, 25, 25);
+            Pawn enemy = TestGame.Hostile(map, 25, 25);
 
             Give(caster, "B_Axolotl_Flower_DeathArray").QueueCastingJob(caster, caster);
             TestGame.Ticks(40);
 
             Assert.DoesNotContain(map.listerThings.AllThings, t => t is Projectile);
-            Assert.Equal(0f, Injuries(enemy));
+            Assert.Equal(0f, TestGame.Injuries(enemy));
         }
 
         [Fact]
@@ -67,13 +61,13 @@ namespace Mature_Moelotl.Tests
             Pawn caster = TestGame.Colonist(map, Gender.Female);
             Pawn hurt = TestGame.Colonist(map, Gender.Male, 12, 14);
             hurt.TakeDamage(new DamageInfo(DamageDefOf.Cut, 10f));
-            Pawn enemy = Hostile(map, 14, 10);
+            Pawn enemy = TestGame.Hostile(map, 14, 10);
 
             Give(caster, "B_Axolotl_Flower_DeathArray").QueueCastingJob(caster, caster);
             TestGame.Ticks(30);
 
-            Assert.False(enemy.health.hediffSet.HasHediff(H("Axolotl_FlowerHealTrigger")));
-            Assert.True(Injuries(hurt) < 10f);
+            Assert.False(enemy.health.hediffSet.HasHediff(TestGame.H("Axolotl_FlowerHealTrigger")));
+            Assert.True(TestGame.Injuries(hurt) < 10f);
         }
 
         [Fact]
@@ -82,15 +76,15 @@ namespace Mature_Moelotl.Tests
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female);
             Pawn friend = TestGame.Colonist(map, Gender.Male, 12, 10);
-            Pawn enemy = Hostile(map, 15, 10);
-            Pawn farEnemy = Hostile(map, 25, 25);
+            Pawn enemy = TestGame.Hostile(map, 15, 10);
+            Pawn farEnemy = TestGame.Hostile(map, 25, 25);
             ThingWithComps slash = (ThingWithComps)ThingMaker.MakeThing(T("Axolotl_FlowerSlash"));
             slash.GetComp<CompFlowerSlashCore>().SetInstigator(caster);
             GenSpawn.Spawn(slash, new IntVec3(14, 0, 10), map);
 
             TestGame.Ticks(79);
-            Assert.Equal(30f, Injuries(enemy));
-            Assert.Equal(0f, Injuries(friend) + Injuries(farEnemy) + Injuries(caster));
+            Assert.Equal(30f, TestGame.Injuries(enemy));
+            Assert.Equal(0f, TestGame.Injuries(friend) + TestGame.Injuries(farEnemy) + TestGame.Injuries(caster));
             Assert.Equal(6, map.fleckLog.Count);
             Assert.False(slash.Destroyed);
 
@@ -103,16 +97,16 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female);
-            Pawn first = Hostile(map, 11, 10);
-            Pawn second = Hostile(map, 9, 10);
+            Pawn first = TestGame.Hostile(map, 11, 10);
+            Pawn second = TestGame.Hostile(map, 9, 10);
 
             Assert.True(Give(caster, "B_Axolotl_Fire_Punch").QueueCastingJob(caster, caster));
-            Assert.True(caster.health.hediffSet.HasHediff(H("Axolotl_FirePunch")));
+            Assert.True(caster.health.hediffSet.HasHediff(TestGame.H("Axolotl_FirePunch")));
             Assert.True(caster.meleeVerbs.TryMeleeAttack(first));
             Assert.True(caster.meleeVerbs.TryMeleeAttack(second));
 
-            Assert.True(first.health.hediffSet.HasHediff(H("Axolotl_BlackFireBurn")));
-            Assert.False(second.health.hediffSet.HasHediff(H("Axolotl_BlackFireBurn")));
+            Assert.True(first.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackFireBurn")));
+            Assert.False(second.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackFireBurn")));
             TestGame.Ticks(60);
             Assert.Contains(map.listerThings.AllThings, t => t.def.defName == "Mote_FirePunch");
         }
@@ -122,9 +116,9 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female);
-            Pawn victim = Hostile(map, 11, 10);
-            caster.health.AddHediff(H("Axolotl_FirePunch"));
-            victim.health.AddHediff(H("Axolotl_BlackFireBurn"));
+            Pawn victim = TestGame.Hostile(map, 11, 10);
+            caster.health.AddHediff(TestGame.H("Axolotl_FirePunch"));
+            victim.health.AddHediff(TestGame.H("Axolotl_BlackFireBurn"));
 
             caster.meleeVerbs.TryMeleeAttack(victim);
 
@@ -135,19 +129,19 @@ namespace Mature_Moelotl.Tests
         public void BlackFireSetsItsBearerAlightAndSpreadsToUnguardedNeighbours()
         {
             Map map = TestGame.NewGame();
-            Pawn bearer = Hostile(map, 10, 10);
-            Pawn neighbour = Hostile(map, 11, 11);
-            Pawn guarded = Hostile(map, 9, 9);
-            Pawn far = Hostile(map, 20, 20);
-            guarded.health.AddHediff(H("Axolotl_FirePunch"));
-            bearer.health.AddHediff(H("Axolotl_BlackFireBurn"));
+            Pawn bearer = TestGame.Hostile(map, 10, 10);
+            Pawn neighbour = TestGame.Hostile(map, 11, 11);
+            Pawn guarded = TestGame.Hostile(map, 9, 9);
+            Pawn far = TestGame.Hostile(map, 20, 20);
+            guarded.health.AddHediff(TestGame.H("Axolotl_FirePunch"));
+            bearer.health.AddHediff(TestGame.H("Axolotl_BlackFireBurn"));
 
             TestGame.Ticks(300);
 
             Assert.True(bearer.IsBurning() || bearer.Dead);
-            Assert.True(neighbour.health.hediffSet.HasHediff(H("Axolotl_BlackFireBurn")));
-            Assert.False(guarded.health.hediffSet.HasHediff(H("Axolotl_BlackFireBurn")));
-            Assert.False(far.health.hediffSet.HasHediff(H("Axolotl_BlackFireBurn")));
+            Assert.True(neighbour.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackFireBurn")));
+            Assert.False(guarded.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackFireBurn")));
+            Assert.False(far.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackFireBurn")));
         }
 
         private sealed class UpstreamFailure : Exception
@@ -181,37 +175,37 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn caster = TestGame.Colonist(map, Gender.Female, 2, 2);
-            Pawn near = Hostile(map, 16, 15);
-            Pawn cursed = Hostile(map, 15, 17);
-            Pawn outside = Hostile(map, 15, 21);
-            cursed.health.AddHediff(H("Axolotl_CrystalCurse")).Severity = 0.5f;
+            Pawn near = TestGame.Hostile(map, 16, 15);
+            Pawn cursed = TestGame.Hostile(map, 15, 17);
+            Pawn outside = TestGame.Hostile(map, 15, 21);
+            cursed.health.AddHediff(TestGame.H("Axolotl_CrystalCurse")).Severity = 0.5f;
             IntVec3 center = new IntVec3(15, 0, 15);
 
             Assert.True(Give(caster, "B_Axolotl_Crystal_Curse").QueueCastingJob(center, center));
 
             Assert.Equal(255, center.GasDensity(map, GasType.BlindSmoke));
-            Assert.Equal(0.15f, near.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_CrystalCurse")).Severity);
-            Assert.Equal("15%", near.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_CrystalCurse")).LabelInBrackets);
-            Assert.Equal(0.65f, cursed.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_CrystalCurse")).Severity, 4);
-            Assert.False(outside.health.hediffSet.HasHediff(H("Axolotl_CrystalCurse")));
+            Assert.Equal(0.15f, near.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_CrystalCurse")).Severity);
+            Assert.Equal("15%", near.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_CrystalCurse")).LabelInBrackets);
+            Assert.Equal(0.65f, cursed.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_CrystalCurse")).Severity, 4);
+            Assert.False(outside.health.hediffSet.HasHediff(TestGame.H("Axolotl_CrystalCurse")));
         }
 
         [Fact]
         public void CurseGrowsInGasKillsAtFullAndTheCorpseTurnsToCrystalBySize()
         {
             Map map = TestGame.NewGame();
-            Pawn lotl = Hostile(map, 10, 10);
-            Pawn rat = Hostile(map, 12, 10, "Rat");
+            Pawn lotl = TestGame.Hostile(map, 10, 10);
+            Pawn rat = TestGame.Hostile(map, 12, 10, "Rat");
             GasUtility.AddGas(new IntVec3(11, 0, 10), map, GasType.BlindSmoke, 3f);
-            lotl.health.AddHediff(H("Axolotl_CrystalCurse")).Severity = 0.5f;
-            rat.health.AddHediff(H("Axolotl_CrystalCurse")).Severity = 0.995f;
+            lotl.health.AddHediff(TestGame.H("Axolotl_CrystalCurse")).Severity = 0.5f;
+            rat.health.AddHediff(TestGame.H("Axolotl_CrystalCurse")).Severity = 0.995f;
 
             TestGame.Ticks(50);
-            Assert.True(lotl.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_CrystalCurse")).Severity > 0.5f);
+            Assert.True(lotl.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_CrystalCurse")).Severity > 0.5f);
             Assert.True(rat.Dead);
 
             lotl.Kill(null);
-            lotl.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_CrystalCurse")).Severity = 1f;
+            lotl.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_CrystalCurse")).Severity = 1f;
             TestGame.Ticks(30);
 
             Assert.DoesNotContain(map.listerThings.AllThings, t => t is Corpse);
@@ -275,7 +269,7 @@ namespace Mature_Moelotl.Tests
             TestGame.Ticks(60);
             Assert.True(sharks[1].Destroyed);
 
-            HediffCompProperties_HornedSharkLifetime props = (HediffCompProperties_HornedSharkLifetime)H("Axolotl_HornedShark_Summoned").comps.Single();
+            HediffCompProperties_HornedSharkLifetime props = (HediffCompProperties_HornedSharkLifetime)TestGame.H("Axolotl_HornedShark_Summoned").comps.Single();
             int lifetime = props.lifetimeTicks;
             props.lifetimeTicks = 120;
             try

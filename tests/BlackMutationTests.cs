@@ -9,20 +9,18 @@ namespace Mature_Moelotl.Tests
 {
     public class BlackMutationTests
     {
-        private static HediffDef H(string name) => DefDatabase<HediffDef>.GetNamed(name);
         private static AbilityDef A(string name) => DefDatabase<AbilityDef>.GetNamed(name);
         private static string[] Abilities(Pawn p) => p.abilities.abilities.Select(a => a.def.defName).OrderBy(n => n, System.StringComparer.Ordinal).ToArray();
-        private static Hediff LotlQi(Pawn p) => p.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_LotlQi"));
         private static Mote Tattoo(Pawn p) => p.Map.listerThings.AllThings.OfType<Mote>().SingleOrDefault(m => m.def.defName.StartsWith("Mote_Axolotl_BlackMutationTattoo"));
 
         private static Pawn NormalPawn(Map map, Gender gender, float lotlQi, string stance)
         {
             Pawn pawn = TestGame.Colonist(map, gender);
-            pawn.health.AddHediff(H("Axolotl_LotlQi"));
-            LotlQi(pawn).Severity = lotlQi;
+            pawn.health.AddHediff(TestGame.H("Axolotl_LotlQi"));
+            TestGame.LotlQi(pawn).Severity = lotlQi;
             if (stance != null)
             {
-                pawn.health.AddHediff(H("Axolotl_LotlQiChangeStyle_" + stance));
+                pawn.health.AddHediff(TestGame.H("Axolotl_LotlQiChangeStyle_" + stance));
                 pawn.abilities.GainAbility(A("Axolotl_" + stance + "_Skill"));
             }
             pawn.abilities.GainAbility(A("Axolotl_SwordAura"));
@@ -30,7 +28,7 @@ namespace Mature_Moelotl.Tests
             return pawn;
         }
 
-        private static Hediff Mutate(Pawn pawn) => pawn.health.AddHediff(H("Axolotl_BlackMutation"));
+        private static Hediff Mutate(Pawn pawn) => pawn.health.AddHediff(TestGame.H("Axolotl_BlackMutation"));
 
         [Fact]
         public void MutationOfAFemaleAppliesHerModeMovesLotlQiAndSwapsAbilities()
@@ -44,10 +42,10 @@ namespace Mature_Moelotl.Tests
             Assert.Equal("Mop", pawn.story.hairDef.defName);
             Assert.NotEqual(Color.white, pawn.story.HairColor);
             Assert.Equal(Color.white, pawn.story.skinColorOverride);
-            Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_Vis_Human")));
-            Assert.Equal("Axolotl_Meridians", LotlQi(pawn).Part.def.defName);
-            Assert.Equal(3f, LotlQi(pawn).Severity);
-            Assert.False(pawn.health.hediffSet.HasHediff(H("Axolotl_LotlQiChangeStyle_Fire")));
+            Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_Vis_Human")));
+            Assert.Equal("Axolotl_Meridians", TestGame.LotlQi(pawn).Part.def.defName);
+            Assert.Equal(3f, TestGame.LotlQi(pawn).Severity);
+            Assert.False(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_LotlQiChangeStyle_Fire")));
             Assert.Equal(new[] { "B_Axolotl_BlackDragon_Slash", "B_Axolotl_Black_SkillMove", "B_Axolotl_Fire_Leap", "B_Axolotl_Fire_Punch" }, Abilities(pawn));
             Assert.Equal("Mote_Axolotl_BlackMutationTattoo_Fire", Tattoo(pawn).def.defName);
         }
@@ -62,7 +60,7 @@ namespace Mature_Moelotl.Tests
             Assert.Equal("Hulk", pawn.story.bodyType.defName);
             Assert.Equal("Axolotl_BlackMutation_Set2Head_Male", pawn.story.headType.defName);
             Assert.Null(pawn.story.skinColorOverride);
-            Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_Vis_AxolotlBody")));
+            Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_Vis_AxolotlBody")));
             Assert.Equal(new[] { "B_Axolotl_BlackDragon_Slash", "B_Axolotl_Black_SkillMove" }, Abilities(pawn));
             Assert.Null(Tattoo(pawn));
         }
@@ -80,7 +78,7 @@ namespace Mature_Moelotl.Tests
                 Hediff mutation = Mutate(pawn);
                 Assert.Equal("Bald", pawn.story.hairDef.defName);
                 Assert.Equal("Axolotl_BlackMutation_SalamanderHead", pawn.story.headType.defName);
-                Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_Vis_SalamanderNoHair")));
+                Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_Vis_SalamanderNoHair")));
 
                 pawn.health.RemoveHediff(mutation);
                 Assert.Equal("Mop", pawn.story.hairDef.defName);
@@ -102,7 +100,7 @@ namespace Mature_Moelotl.Tests
             TestGame.Ticks(60);
             Assert.NotNull(Tattoo(pawn));
 
-            LotlQi(pawn).Severity = 2.9f;
+            TestGame.LotlQi(pawn).Severity = 2.9f;
             Assert.Null(Tattoo(pawn));
         }
 
@@ -112,15 +110,15 @@ namespace Mature_Moelotl.Tests
             Pawn pawn = NormalPawn(TestGame.NewGame(), Gender.Female, 3f, "Fire");
             Mutate(pawn);
 
-            LotlQi(pawn).Severity = 2f;
+            TestGame.LotlQi(pawn).Severity = 2f;
             Assert.Contains("B_Axolotl_Fire_Leap", Abilities(pawn));
             Assert.DoesNotContain("B_Axolotl_Fire_Punch", Abilities(pawn));
 
-            LotlQi(pawn).Severity = 1.99f;
+            TestGame.LotlQi(pawn).Severity = 1.99f;
             Assert.DoesNotContain("B_Axolotl_Fire_Leap", Abilities(pawn));
 
-            LotlQi(pawn).Severity = 4.5f;
-            Assert.Equal(3f, LotlQi(pawn).Severity);
+            TestGame.LotlQi(pawn).Severity = 4.5f;
+            Assert.Equal(3f, TestGame.LotlQi(pawn).Severity);
             Assert.Contains("B_Axolotl_Fire_Punch", Abilities(pawn));
         }
 
@@ -130,9 +128,9 @@ namespace Mature_Moelotl.Tests
             Pawn pawn = NormalPawn(TestGame.NewGame(), Gender.Female, 3f, "Fire");
             Mutate(pawn);
 
-            pawn.health.AddHediff(H("Axolotl_LotlQiChangeStyle_Water"));
+            pawn.health.AddHediff(TestGame.H("Axolotl_LotlQiChangeStyle_Water"));
 
-            Assert.False(pawn.health.hediffSet.HasHediff(H("Axolotl_LotlQiChangeStyle_Water")));
+            Assert.False(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_LotlQiChangeStyle_Water")));
             Assert.Equal(new[] { "B_Axolotl_BlackDragon_Slash", "B_Axolotl_Black_SkillMove", "B_Axolotl_Water_HornedShark", "B_Axolotl_Water_Leap" }, Abilities(pawn));
             Assert.Equal("Mote_Axolotl_BlackMutationTattoo_Water", Tattoo(pawn).def.defName);
         }
@@ -160,8 +158,8 @@ namespace Mature_Moelotl.Tests
             Assert.Equal("Female_AverageNormal", pawn.story.headType.defName);
             Assert.Equal(Color.white, pawn.story.HairColor);
             Assert.Null(pawn.story.skinColorOverride);
-            Assert.False(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_Vis_Human")));
-            Assert.Equal(3f, pawn.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_LotlQiChangeStyle_Fire")).Severity);
+            Assert.False(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_Vis_Human")));
+            Assert.Equal(3f, pawn.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_LotlQiChangeStyle_Fire")).Severity);
             Assert.Equal(new[] { "Axolotl_BreakTaillForSurvival", "Axolotl_Fire_Skill", "Axolotl_SwordAura", "Axolotl_SwordAura_Fire" }, Abilities(pawn));
             Assert.Null(Tattoo(pawn));
         }

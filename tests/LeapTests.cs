@@ -8,23 +8,16 @@ namespace Mature_Moelotl.Tests
 {
     public class LeapTests
     {
-        private static readonly Faction Raiders = new Faction { name = "Raiders" };
-        private static HediffDef H(string name) => DefDatabase<HediffDef>.GetNamed(name);
-        private static Hediff LotlQi(Pawn p) => p.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_LotlQi"));
 
         private static Ability Caster(Map map, string abilityDefName, float lotlQi, out Pawn caster)
         {
             caster = TestGame.Colonist(map, Gender.Male, 5, 10);
-            caster.health.AddHediff(H("Axolotl_LotlQi"));
-            LotlQi(caster).Severity = lotlQi;
+            caster.health.AddHediff(TestGame.H("Axolotl_LotlQi"));
+            TestGame.LotlQi(caster).Severity = lotlQi;
             caster.abilities.GainAbility(DefDatabase<AbilityDef>.GetNamed(abilityDefName));
             return caster.abilities.abilities.Single();
         }
 
-        private static Pawn Hostile(Map map, int x, int z, string kind = "Axolotl_Colonist") =>
-            StandInGame.SpawnPawn(map, kind, new IntVec3(x, 0, z), Raiders, Gender.Male, "Raider" + x + "_" + z);
-
-        private static float Injuries(Pawn p) => p.health.hediffSet.InjurySeverity;
 
         [Fact]
         public void CostRefusesBelowItAndIsPaidByTheCast()
@@ -35,11 +28,11 @@ namespace Mature_Moelotl.Tests
 
             Assert.False(ability.QueueCastingJob(target, target));
             Assert.Contains("RejectInput: LotlQi is insufficient.", Messages.Shown);
-            Assert.Equal(0.2f, LotlQi(caster).Severity);
+            Assert.Equal(0.2f, TestGame.LotlQi(caster).Severity);
 
-            LotlQi(caster).Severity = 0.25f;
+            TestGame.LotlQi(caster).Severity = 0.25f;
             Assert.True(ability.QueueCastingJob(target, target));
-            Assert.Equal(0f, LotlQi(caster).Severity);
+            Assert.Equal(0f, TestGame.LotlQi(caster).Severity);
         }
 
         [Fact]
@@ -50,7 +43,7 @@ namespace Mature_Moelotl.Tests
             IntVec3 target = new IntVec3(15, 0, 10);
 
             Assert.True(ability.QueueCastingJob(target, target));
-            Assert.Equal(0.75f, LotlQi(caster).Severity, 4);
+            Assert.Equal(0.75f, TestGame.LotlQi(caster).Severity, 4);
             Assert.Equal(300, ability.CooldownTicksRemaining);
             Assert.False(caster.Spawned);
 
@@ -65,30 +58,30 @@ namespace Mature_Moelotl.Tests
             Map map = TestGame.NewGame();
             Ability ability = Caster(map, "B_Axolotl_Thunder_Leap", 1f, out Pawn caster);
             IntVec3 landing = new IntVec3(15, 0, 10);
-            Pawn far = Hostile(map, 18, 10);
-            Pawn adjacent = Hostile(map, 16, 10);
+            Pawn far = TestGame.Hostile(map, 18, 10);
+            Pawn adjacent = TestGame.Hostile(map, 16, 10);
             Pawn friend = TestGame.Colonist(map, Gender.Female, 15, 13);
 
             Assert.True(ability.QueueCastingJob(landing, landing));
             TestGame.Ticks(30);
 
             Assert.Equal(landing, caster.Position);
-            Assert.Equal(0.5f, LotlQi(caster).Severity, 4);
+            Assert.Equal(0.5f, TestGame.LotlQi(caster).Severity, 4);
             Assert.Equal(new IntVec3(17, 0, 10), far.Position);
-            Assert.True(far.health.hediffSet.HasHediff(H("Axolotl_MagneticHeavenLock")));
+            Assert.True(far.health.hediffSet.HasHediff(TestGame.H("Axolotl_MagneticHeavenLock")));
             Assert.Equal(new IntVec3(16, 0, 10), adjacent.Position);
-            Assert.False(adjacent.health.hediffSet.HasHediff(H("Axolotl_MagneticHeavenLock")));
+            Assert.False(adjacent.health.hediffSet.HasHediff(TestGame.H("Axolotl_MagneticHeavenLock")));
             Assert.Equal(new IntVec3(15, 0, 12), friend.Position);
-            Assert.False(friend.health.hediffSet.HasHediff(H("Axolotl_MagneticHeavenLock")));
+            Assert.False(friend.health.hediffSet.HasHediff(TestGame.H("Axolotl_MagneticHeavenLock")));
         }
 
         [Fact]
         public void HeavenLockOverloadsOncePerWindowAndShowsItsMote()
         {
             Map map = TestGame.NewGame();
-            Pawn locked = Hostile(map, 10, 10);
+            Pawn locked = TestGame.Hostile(map, 10, 10);
             Pawn victim = TestGame.Colonist(map, Gender.Female, 20, 20);
-            locked.health.AddHediff(H("Axolotl_MagneticHeavenLock"));
+            locked.health.AddHediff(TestGame.H("Axolotl_MagneticHeavenLock"));
 
             TestGame.Ticks(60);
             Assert.Contains(map.listerThings.AllThings, t => t.def.defName == "Mote_MagneticHeavenLock");
@@ -100,7 +93,7 @@ namespace Mature_Moelotl.Tests
             victim.TakeDamage(new DamageInfo(DamageDefOf.Cut, 30f, 0f, -1f, locked));
             TestGame.Ticks(1);
             Assert.True(locked.stances.stunner.Stunned);
-            Assert.True(locked.health.hediffSet.HasHediff(H("Axolotl_MagneticHeavenLockStun")));
+            Assert.True(locked.health.hediffSet.HasHediff(TestGame.H("Axolotl_MagneticHeavenLockStun")));
             WeatherEvent_LightningStrike strike = (WeatherEvent_LightningStrike)map.weatherManager.eventHandler.LiveEvents.Single();
             Assert.Equal(locked.Position, strike.strikeLoc);
 
@@ -115,7 +108,7 @@ namespace Mature_Moelotl.Tests
             Map map = TestGame.NewGame();
             Ability ability = Caster(map, "B_Axolotl_Fire_Leap", 1f, out Pawn caster);
             Pawn friend = TestGame.Colonist(map, Gender.Female, 20, 12);
-            Pawn enemy = Hostile(map, 21, 10);
+            Pawn enemy = TestGame.Hostile(map, 21, 10);
             IntVec3 landing = new IntVec3(20, 0, 10);
 
             Assert.True(ability.QueueCastingJob(landing, landing));
@@ -123,14 +116,14 @@ namespace Mature_Moelotl.Tests
 
             Assert.Equal(2, map.effecterLog.Count(e => e.StartsWith("Explosion:Bomb")));
             Assert.True(enemy.Dead);
-            Assert.Equal(0f, Injuries(friend));
-            Assert.Equal(0f, Injuries(caster));
+            Assert.Equal(0f, TestGame.Injuries(friend));
+            Assert.Equal(0f, TestGame.Injuries(caster));
         }
 
         private static Pawn SwallowRat(Map map, out Pawn caster, out Ability ability)
         {
             ability = Caster(map, "B_Axolotl_Water_Leap", 2f, out caster);
-            Pawn rat = Hostile(map, 12, 10, "Rat");
+            Pawn rat = TestGame.Hostile(map, 12, 10, "Rat");
             Assert.True(ability.QueueCastingJob(rat, rat));
             TestGame.Ticks(30);
             Assert.False(rat.Spawned);
@@ -143,19 +136,19 @@ namespace Mature_Moelotl.Tests
             Map map = TestGame.NewGame();
             Pawn rat = SwallowRat(map, out Pawn caster, out Ability ability);
             Assert.Equal(new IntVec3(12, 0, 10), caster.Position);
-            Assert.True(caster.health.hediffSet.HasHediff(H("Axolotl_WaterDigestState")));
+            Assert.True(caster.health.hediffSet.HasHediff(TestGame.H("Axolotl_WaterDigestState")));
             Assert.Equal(caster.Position, rat.PositionHeld);
 
             ability.StartCooldown(0);
-            Pawn second = Hostile(map, 14, 10, "Rat");
+            Pawn second = TestGame.Hostile(map, 14, 10, "Rat");
             Assert.False(ability.QueueCastingJob(second, second));
 
             TestGame.Ticks(600);
 
             Assert.True(rat.Dead);
             Assert.True(rat.Corpse.Spawned);
-            Assert.False(caster.health.hediffSet.HasHediff(H("Axolotl_WaterDigestState")));
-            Assert.True(caster.health.hediffSet.HasHediff(H("Axolotl_DigestiveSystemDamage")));
+            Assert.False(caster.health.hediffSet.HasHediff(TestGame.H("Axolotl_WaterDigestState")));
+            Assert.True(caster.health.hediffSet.HasHediff(TestGame.H("Axolotl_DigestiveSystemDamage")));
         }
 
         [Fact]
@@ -163,12 +156,12 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Ability ability = Caster(map, "B_Axolotl_Water_Leap", 2f, out Pawn caster);
-            Pawn big = Hostile(map, 12, 10);
+            Pawn big = TestGame.Hostile(map, 12, 10);
             big.def.race.baseBodySize = 3.5f;
             try
             {
                 Assert.False(ability.QueueCastingJob(big, big));
-                Assert.Equal(2f, LotlQi(caster).Severity);
+                Assert.Equal(2f, TestGame.LotlQi(caster).Severity);
             }
             finally
             {
@@ -181,18 +174,18 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn rat = SwallowRat(map, out Pawn caster, out _);
-            caster.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_WaterDigestState")).TryGetComp<HediffComp_WaterDigestState>().RequestForceSpit();
+            caster.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_WaterDigestState")).TryGetComp<HediffComp_WaterDigestState>().RequestForceSpit();
             TestGame.Ticks(1);
             Assert.True(rat.Spawned);
             Assert.True(rat.stances.stunner.Stunned);
-            Assert.InRange(Injuries(rat), 5f, 6f);
+            Assert.InRange(TestGame.Injuries(rat), 5f, 6f);
 
             Map map2 = TestGame.NewGame();
             Pawn rat2 = SwallowRat(map2, out Pawn caster2, out _);
             caster2.TakeDamage(new DamageInfo(DamageDefOf.Cut, 16f));
             TestGame.Ticks(1);
             Assert.True(rat2.Spawned);
-            Assert.False(caster2.health.hediffSet.HasHediff(H("Axolotl_WaterDigestState")));
+            Assert.False(caster2.health.hediffSet.HasHediff(TestGame.H("Axolotl_WaterDigestState")));
         }
 
         [Fact]
@@ -214,21 +207,36 @@ namespace Mature_Moelotl.Tests
         }
 
         [Fact]
+        public void OwnerLeavingTheMapEndsTheDigestionWithoutARelease()
+        {
+            Map map = TestGame.NewGame();
+            Pawn rat = SwallowRat(map, out Pawn caster, out _);
+            caster.DeSpawn();
+            Current.Game.worldPawns.Add(caster);
+
+            TestGame.Ticks(1);
+
+            Assert.Null(rat.holdingOwner);
+            Assert.False(rat.Spawned);
+            Assert.False(caster.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_WaterDigestState")).TryGetComp<HediffComp_WaterDigestState>().GetDirectlyHeldThings().Any());
+        }
+
+        [Fact]
         public void FlowerLeapCutsEveryPawnOnTheLineOnce()
         {
             Map map = TestGame.NewGame();
             Ability ability = Caster(map, "B_Axolotl_Flower_Leap", 1f, out Pawn caster);
-            Pawn onLine = Hostile(map, 9, 10);
-            Pawn offLine = Hostile(map, 9, 12);
+            Pawn onLine = TestGame.Hostile(map, 9, 10);
+            Pawn offLine = TestGame.Hostile(map, 9, 12);
             IntVec3 landing = new IntVec3(15, 0, 10);
 
             Assert.True(ability.QueueCastingJob(landing, landing));
             TestGame.Ticks(30);
 
             Assert.Equal(landing, caster.Position);
-            Assert.Equal(20f, Injuries(onLine));
-            Assert.Equal(0f, Injuries(offLine));
-            Assert.Equal(0f, Injuries(caster));
+            Assert.Equal(20f, TestGame.Injuries(onLine));
+            Assert.Equal(0f, TestGame.Injuries(offLine));
+            Assert.Equal(0f, TestGame.Injuries(caster));
         }
 
         [Fact]

@@ -7,13 +7,12 @@ namespace Mature_Moelotl.Tests
 {
     public class ThyroxineTests
     {
-        private static HediffDef H(string name) => DefDatabase<HediffDef>.GetNamed(name);
-        private static Hediff Thyroxine(Pawn p) => p.health.hediffSet.GetFirstHediffOfDef(H("Axolotl_ThyroxineAbnormality"));
+        private static Hediff Thyroxine(Pawn p) => p.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_ThyroxineAbnormality"));
 
         private static Pawn WithThyroxine(Map map, float severity, int x = 10)
         {
             Pawn pawn = TestGame.Colonist(map, Gender.Female, x);
-            pawn.health.AddHediff(H("Axolotl_ThyroxineAbnormality")).Severity = severity;
+            pawn.health.AddHediff(TestGame.H("Axolotl_ThyroxineAbnormality")).Severity = severity;
             return pawn;
         }
 
@@ -45,9 +44,9 @@ namespace Mature_Moelotl.Tests
             pawn.mindState.mentalStateHandler.TryStartMentalState(DefDatabase<MentalStateDef>.GetNamed("InhumanRampage"));
             TestGame.Ticks(120);
 
-            Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation")));
+            Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation")));
             Assert.Null(Thyroxine(pawn));
-            Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_PermanentStopRegeneration")));
+            Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_PermanentStopRegeneration")));
             Assert.Equal(new[] { hat }, pawn.apparel.WornApparel);
             Assert.True(shirt.Spawned);
             Assert.Single(Find.LetterStack.letters, l => l.StartsWith("NegativeEvent"));
@@ -58,15 +57,15 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn pawn = WithThyroxine(map, 0.3f);
-            Hediff mutation = pawn.health.AddHediff(H("Axolotl_BlackMutation"));
+            Hediff mutation = pawn.health.AddHediff(TestGame.H("Axolotl_BlackMutation"));
             TestGame.Ticks(1);
             Assert.Null(Thyroxine(pawn));
-            Assert.True(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_PermanentStopRegeneration")));
+            Assert.True(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_PermanentStopRegeneration")));
 
             pawn.health.RemoveHediff(mutation);
             TestGame.Ticks(60);
 
-            Assert.False(pawn.health.hediffSet.HasHediff(H("Axolotl_BlackMutation_PermanentStopRegeneration")));
+            Assert.False(pawn.health.hediffSet.HasHediff(TestGame.H("Axolotl_BlackMutation_PermanentStopRegeneration")));
             Assert.NotNull(Thyroxine(pawn));
         }
 
@@ -168,7 +167,7 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn victim = WithThyroxine(map, 0.1f);
-            Pawn attacker = StandInGame.SpawnPawn(map, "Rat", new IntVec3(11, 0, 10), new Faction { name = "Raiders" });
+            Pawn attacker = StandInGame.SpawnPawn(map, "Rat", new IntVec3(11, 0, 10), TestGame.Raiders);
             attacker.equipment.Primary = (ThingWithComps)ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed("MeleeWeapon_Axolotl_IodineNeedle"));
 
             Assert.True(attacker.meleeVerbs.TryMeleeAttack(victim));
@@ -181,7 +180,7 @@ namespace Mature_Moelotl.Tests
         {
             Map map = TestGame.NewGame();
             Pawn pawn = TestGame.Colonist(map, Gender.Male);
-            pawn.health.AddHediff(H("Axolotl_AcceleratedAging"));
+            pawn.health.AddHediff(TestGame.H("Axolotl_AcceleratedAging"));
 
             TestGame.Ticks(10);
 
