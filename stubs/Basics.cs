@@ -47,7 +47,6 @@ namespace Verse
         private byte rotInt;
         public Rot4(int rot) { rotInt = (byte)(rot & 3); }
         public static Rot4 North => new Rot4(0);
-        public int AsInt => rotInt;
 
         public IntVec3 FacingCell
         {
@@ -144,7 +143,6 @@ namespace Verse
         public static LocalTargetInfo Invalid => new LocalTargetInfo(IntVec3.Invalid);
         public Thing Thing => thing;
         public Pawn Pawn => thing as Pawn;
-        public bool HasThing => thing != null;
         public bool IsValid => thing != null || cell.IsValid;
         public IntVec3 Cell => thing != null ? thing.PositionHeld : cell;
 

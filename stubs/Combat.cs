@@ -147,7 +147,6 @@ namespace Verse
     {
         protected override void Impact(Thing hitThing, bool blockedByShield = false)
         {
-            Map map = Map;
             base.Impact(hitThing, blockedByShield);
             if (hitThing != null && !blockedByShield && def.projectile?.damageDef != null)
             {

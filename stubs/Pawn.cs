@@ -202,7 +202,6 @@ namespace Verse
     {
         public MentalStateDef CurStateDef { get; private set; }
         public bool TryStartMentalState(MentalStateDef stateDef) { CurStateDef = stateDef; return true; }
-        public void RecoverFromState() { CurStateDef = null; }
     }
 
     public class Pawn_InventoryTracker : IThingHolder

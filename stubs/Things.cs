@@ -44,7 +44,6 @@ namespace Verse
         public Faction Faction => factionInt;
         public virtual Vector3 DrawPos => Position.ToVector3Shifted();
         public virtual string LabelShortCap => def?.LabelCap ?? GetType().Name;
-        public Thing ParentThing => holdingOwner as Thing;
         public Map MapHeld => SpawnedParentOrMe?.Map;
         public IntVec3 PositionHeld => SpawnedParentOrMe?.Position ?? IntVec3.Invalid;
 
@@ -92,7 +91,6 @@ namespace Verse
         }
 
         public void SetFactionDirect(Faction newFaction) { factionInt = newFaction; }
-        public virtual void SetFaction(Faction newFaction) { factionInt = newFaction; }
 
         public virtual void SpawnSetup(Map map, bool respawningAfterLoad)
         {
@@ -372,7 +370,6 @@ namespace Verse
 
         private DamageDef defInt;
         private float amountInt;
-        private float armorPenetrationInt;
         private Thing instigatorInt;
         private ThingDef weaponInt;
         private BodyPartRecord hitPartInt;
@@ -383,7 +380,6 @@ namespace Verse
         {
             defInt = def;
             amountInt = amount;
-            armorPenetrationInt = armorPenetration;
             instigatorInt = instigator;
             hitPartInt = hitPart;
             weaponInt = weapon;
@@ -392,11 +388,9 @@ namespace Verse
 
         public DamageDef Def => defInt;
         public float Amount => amountInt;
-        public float ArmorPenetrationInt => armorPenetrationInt;
         public Thing Instigator => instigatorInt;
         public ThingDef Weapon => weaponInt;
         public BodyPartRecord HitPart => hitPartInt;
-        public bool ApplyAllDamage => applyAllDamage;
         public void SetApplyAllDamage(bool value) { applyAllDamage = value; }
     }
 
@@ -405,7 +399,6 @@ namespace Verse
         public class DamageResult
         {
             public bool wounded;
-            public bool headshot;
             public float totalDamageDealt;
             public List<Hediff> hediffs = new List<Hediff>();
         }
