@@ -4,8 +4,9 @@
  * has the digest hediff, picks a live target pawn, pays the energy-cost comp, starts the cooldown
  * and launches the flyer. On landing, CompAbilityEffect_WaterConsumeLeap finds or adds the digest
  * hediff and calls BeginDigesting on its HediffComp_WaterDigestState. That comp ticks the
- * digestion, ending it early on a downed, dead or map-less owner, a spit request, or enough owner
- * damage, or fully once time runs out or the target dies. Every ending funnels through
+ * digestion, ending it early on a downed or dead owner, a spit request, or enough owner damage, or
+ * fully once time runs out or the target dies; a map-less owner keeps the pawn held until it is on
+ * a map again. Every ending funnels through
  * ReleaseDigestingPawn, which respawns the pawn or corpse, applies effects and removes the digest
  * hediff.
  */
@@ -154,7 +155,7 @@ namespace Mature_Moelotl
 
             Pawn owner = OwnerPawn;
             // An owner that is gone, dead or off any map aborts, returning the pawn with the
-            // time-based damage.
+            // time-based damage; off any map, digestion waits until the owner is on a map again.
             if (owner == null || owner.Dead || owner.MapHeld == null)
             {
                 ReleaseDigestingPawn(abort: true);
@@ -261,10 +262,10 @@ namespace Mature_Moelotl
 
             Pawn owner = OwnerPawn;
             Map map = owner?.MapHeld;
-            // With no map there is nowhere to spawn, so state is cleared but the hediff is kept.
+            // With no map there is nowhere to spawn, so the pawn stays held until the owner is on a
+            // map again.
             if (map == null)
             {
-                ClearDigestState(removeHediff: false);
                 return;
             }
 

@@ -207,18 +207,23 @@ namespace Mature_Moelotl.Tests
         }
 
         [Fact]
-        public void OwnerLeavingTheMapEndsTheDigestionWithoutARelease()
+        public void OwnerLeavingTheMapKeepsThePawnHeldUntilItIsOnAMapAgain()
         {
             Map map = TestGame.NewGame();
             Pawn rat = SwallowRat(map, out Pawn caster, out _);
+            HediffComp_WaterDigestState digest = caster.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_WaterDigestState")).TryGetComp<HediffComp_WaterDigestState>();
             caster.DeSpawn();
             Current.Game.worldPawns.Add(caster);
 
             TestGame.Ticks(1);
 
-            Assert.Null(rat.holdingOwner);
-            Assert.False(rat.Spawned);
-            Assert.False(caster.health.hediffSet.GetFirstHediffOfDef(TestGame.H("Axolotl_WaterDigestState")).TryGetComp<HediffComp_WaterDigestState>().GetDirectlyHeldThings().Any());
+            Assert.Same(digest, rat.holdingOwner);
+            Current.Game.worldPawns.Remove(caster);
+            GenSpawn.Spawn(caster, new IntVec3(20, 0, 20), map);
+            digest.RequestForceSpit();
+            TestGame.Ticks(1);
+            Assert.Equal(caster.Position, rat.Position);
+            Assert.False(caster.health.hediffSet.HasHediff(TestGame.H("Axolotl_WaterDigestState")));
         }
 
         [Fact]
