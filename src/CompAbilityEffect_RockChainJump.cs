@@ -28,7 +28,7 @@ namespace Mature_Moelotl
             // direction and triggers the facing fallback below.
             IntVec3 from = origin.IsValid ? origin : pawn.Position;
             IntVec3 to = target.Cell.IsValid ? target.Cell : pawn.Position;
-            Vector3 baseDir = (to - from).ToVector3Shifted();
+            Vector3 baseDir = (to - from).ToVector3();
             baseDir.y = 0f;
             if (baseDir.sqrMagnitude < 0.0001f)
             {

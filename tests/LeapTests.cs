@@ -261,6 +261,16 @@ namespace Mature_Moelotl.Tests
             TestGame.Ticks(120);
             Assert.Equal(9, map.effecterLog.Count(e => e.StartsWith("Explosion:Bomb")));
             Assert.DoesNotContain(map.listerThings.AllThings, t => t is Projectile);
+
+            Map map2 = TestGame.NewGame();
+            Ability shortLeap = Caster(map2, "B_Axolotl_Rock_Leap", 1f, out Pawn caster2);
+            Assert.True(shortLeap.QueueCastingJob(new IntVec3(6, 0, 10), new IntVec3(6, 0, 10)));
+            while (!caster2.Spawned)
+            {
+                TestGame.Ticks(1);
+            }
+            IntVec3[] lanes = { new IntVec3(9, 0, 10), new IntVec3(8, 0, 12), new IntVec3(8, 0, 8) };
+            Assert.Equal(lanes, map2.listerThings.AllThings.OfType<Projectile>().Select(p => p.intendedTarget.Cell));
         }
 
         [Fact]
