@@ -1,6 +1,6 @@
 /*
  * Registers a Harmony postfix on Pawn.Kill at startup. Any pawn that still carries the summoned
- * hediff after being killed is destroyed with DestroyMode.Vanish.
+ * hediff after being killed is destroyed with DestroyMode.Vanish, together with its corpse.
  */
 using HarmonyLib;
 using RimWorld;
@@ -35,6 +35,7 @@ public static class HornedSharkLifecyclePatches
             return;
         }
 
-        pawn.Destroy(DestroyMode.Vanish);
+        // A pawn killed on a map lies in its corpse, which is destroyed with it.
+        ((Thing)pawn.Corpse ?? pawn).Destroy(DestroyMode.Vanish);
     }
 }

@@ -128,13 +128,6 @@ namespace Verse
                 holder.TryAdd(corpse);
             }
         }
-
-        public override void Destroy(DestroyMode mode = DestroyMode.Vanish)
-        {
-            Corpse corpse = Corpse;
-            base.Destroy(mode);
-            corpse?.Destroy(mode);
-        }
     }
 
     public class Pawn_StoryTracker

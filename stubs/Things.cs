@@ -252,6 +252,13 @@ namespace Verse
         }
 
         public override string LabelShortCap => "Corpse of " + InnerPawn?.LabelShortCap;
+
+        /// <summary>Takes the dead pawn it holds with it.</summary>
+        public override void Destroy(DestroyMode mode = DestroyMode.Vanish)
+        {
+            base.Destroy(mode);
+            InnerPawn?.Destroy(mode);
+        }
         public IThingHolder ParentHolder => holdingOwner;
         public ThingOwner GetDirectlyHeldThings() => innerContainer;
         public void GetChildHolders(List<IThingHolder> outChildren) { }
