@@ -341,9 +341,9 @@ namespace Mature_Moelotl
                     int dropCount = Rand.Range(1, 4);
                     for (int i = 0; i < dropCount; i++)
                     {
-                        // The offset is drawn from the whole radial table, so bits can land well
-                        // beyond adjacent cells; out-of-bounds cells are skipped.
-                        IntVec3 dropCell = releaseCell + GenRadial.RadialPattern[Rand.Range(0, GenRadial.RadialPattern.Length)];
+                        // The offset is drawn from the release cell and its eight neighbours;
+                        // out-of-bounds cells are skipped.
+                        IntVec3 dropCell = releaseCell + GenRadial.RadialPattern[Rand.Range(0, GenRadial.NumCellsInRadius(1.5f))];
                         if (dropCell.IsValid && dropCell.InBounds(map))
                         {
                             Mote mote = (Mote)ThingMaker.MakeThing(moteVomitBitDef);

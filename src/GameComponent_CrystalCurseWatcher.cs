@@ -45,7 +45,8 @@ namespace Mature_Moelotl
                 return;
             }
 
-            List<Thing> corpses = map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse);
+            // A copy, because destroying a corpse removes it from the lister's live list.
+            List<Thing> corpses = new List<Thing>(map.listerThings.ThingsInGroup(ThingRequestGroup.Corpse));
             for (int i = 0; i < corpses.Count; i++)
             {
                 if (!(corpses[i] is Corpse corpse))

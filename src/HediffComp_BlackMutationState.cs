@@ -763,13 +763,19 @@ namespace Mature_Moelotl
         }
 
         /// <summary>
-        /// Removes only the cached marker. A marker left uncached, for example after a load with no
-        /// later update, is not looked up here.
+        /// Removes the cached marker. A marker left uncached, for example after a load with no
+        /// later update, is found by the configured marker names.
         /// </summary>
         private void RemoveVisualHediff()
         {
-            if (Pawn?.health?.hediffSet == null || visualHediff == null)
+            if (Pawn?.health?.hediffSet == null)
             {
+                return;
+            }
+
+            if (visualHediff == null)
+            {
+                RemoveOtherVisualHediffs(null);
                 return;
             }
 

@@ -235,7 +235,8 @@ namespace Mature_Moelotl
 
 			for (int i = samples.Count - 1; i >= 0; i--)
 			{
-				if (now - samples[i].Tick > maxAgeTicks)
+				// A sample stamped after now, as after loading an earlier save, is dropped too.
+				if (now - samples[i].Tick > maxAgeTicks || samples[i].Tick > now)
 				{
 					samples.RemoveAt(i);
 				}

@@ -166,7 +166,8 @@ namespace Mature_Moelotl
             {
                 if (!cell.InBounds(map)) continue;
 
-                List<Thing> thingsInCell = cell.GetThingList(map);
+                // A copy, because a pawn killed by the cut leaves the cell's live list.
+                List<Thing> thingsInCell = new List<Thing>(cell.GetThingList(map));
                 for (int i = 0; i < thingsInCell.Count; i++)
                 {
                     Pawn victim = thingsInCell[i] as Pawn;

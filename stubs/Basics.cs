@@ -221,6 +221,8 @@ namespace Verse
     {
         public static readonly IntVec3[] RadialPattern = BuildPattern(10);
 
+        public static int NumCellsInRadius(float radius) => RadialPattern.Count(c => c.DistanceToSquared(IntVec3.Zero) <= radius * radius);
+
         private static IntVec3[] BuildPattern(int radius)
         {
             List<IntVec3> cells = new List<IntVec3>();
