@@ -9,9 +9,6 @@ using RimWorld;
 
 namespace Mature_Moelotl
 {
-    // ==========================================
-    // 2. 吞噬跳跃魔法 (Comp)
-    // ==========================================
     public class CompProperties_AbilityWaterConsumeLeap : CompProperties_AbilityEffect
     {
         // 最大体型限制

@@ -8,9 +8,6 @@ using RimWorld;
 
 namespace Mature_Moelotl
 {
-    // ==========================================
-    // 3. 消化状态机 (Hediff)
-    // ==========================================
     public class HediffCompProperties_WaterDigestState : HediffCompProperties
     {
         public int completeDigestionDamage = 125;

@@ -11,9 +11,6 @@ using RimWorld;
 
 namespace Mature_Moelotl
 {
-    // ==========================================
-    // 1. 水流引擎封装 (Verb)
-    // ==========================================
     public class Verb_AbilityFireJump : Verb_CastAbilityJump
     {
         public override ThingDef JumpFlyerDef
