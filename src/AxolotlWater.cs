@@ -293,7 +293,7 @@ namespace Mature_Moelotl
             Thing spawnThing = pawn;
             if (pawn.Dead && pawn.Corpse != null)
             {
-                spawnThing = (Thing)pawn.Corpse;
+                spawnThing = pawn.Corpse;
             }
 
             GenSpawn.Spawn(spawnThing, releaseCell, map);
@@ -346,8 +346,7 @@ namespace Mature_Moelotl
                         IntVec3 dropCell = releaseCell + GenRadial.RadialPattern[Rand.Range(0, GenRadial.NumCellsInRadius(1.5f))];
                         if (dropCell.IsValid && dropCell.InBounds(map))
                         {
-                            Mote mote = (Mote)ThingMaker.MakeThing(moteVomitBitDef);
-                            GenSpawn.Spawn(mote, dropCell, map);
+                            GenSpawn.Spawn(ThingMaker.MakeThing(moteVomitBitDef), dropCell, map);
                         }
                     }
                 }
@@ -565,7 +564,7 @@ namespace Mature_Moelotl
                 p = lockedTargetPawn;
             }
 
-            if ((p == null || !p.Spawned || p.Dead))
+            if (p == null || !p.Spawned || p.Dead)
             {
                 Map casterMap = CasterPawn?.MapHeld;
                 if (casterMap != null && currentTarget.Cell.IsValid && currentTarget.Cell.InBounds(casterMap))

@@ -288,8 +288,7 @@ namespace Mature_Moelotl
 
 		private static string GetDefName(object def)
 		{
-			Def d = def as Def;
-			return d?.defName;
+			return (def as Def)?.defName;
 		}
 
 		/// <summary>

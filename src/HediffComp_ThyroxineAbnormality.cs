@@ -74,7 +74,7 @@ namespace Mature_Moelotl
             else
             {
                 // A normal moelotl cannot drop below 0.001, while other pawns can reach 0.
-                float minSeverity = ThyroxineAbnormalityUtility.IsNormalMoelotlPawn(pawn) ? 0.001f : 0f;
+                float minSeverity = ThyroxineAbnormalityUtility.IsNormalMoelotlPawn(pawn) ? ThyroxineAbnormalityUtility.BaselineThyroxineSeverity : 0f;
                 parent.Severity = Mathf.Clamp(parent.Severity + ComputePerSecondSeverityDelta(pawn), minSeverity, 1f);
             }
 
