@@ -97,7 +97,7 @@ namespace Mature_Moelotl
             int steps = Mathf.Max(1, pullSteps);
             // This exit effect is fixed here instead of coming from landingEffecterDefName. A
             // missing def simply skips the visuals.
-            EffecterDef routineEffecter = DefDatabase<EffecterDef>.GetNamedSilentFail("Skip_ExitNoDelay");
+            EffecterDef exitEffecter = DefDatabase<EffecterDef>.GetNamedSilentFail("Skip_ExitNoDelay");
             EffecterDef entryEffecter = DefDatabase<EffecterDef>.GetNamedSilentFail("Skip_Entry") ??
                 DefDatabase<EffecterDef>.GetNamedSilentFail("Skip_EntryNoDelay");
 
@@ -135,7 +135,7 @@ namespace Mature_Moelotl
                     break;
                 }
 
-                TriggerEffecterAtCell(routineEffecter, current, map);
+                TriggerEffecterAtCell(exitEffecter, current, map);
                 // Despawning and respawning teleports the pawn, and the exit and entry effects
                 // mark the old and new cells.
                 pawn.DeSpawn(DestroyMode.Vanish);

@@ -104,7 +104,7 @@ namespace Mature_Moelotl
 
     public class AxolotlPawnFireFlyer : PawnFlyer
     {
-        private Pawn getPawn;
+        private Pawn landingPawn;
 
         protected override void Tick()
         {
@@ -123,9 +123,9 @@ namespace Mature_Moelotl
         {
             // The flying pawn is stored before base.RespawnPawn runs, so the landing blast still
             // has the caster as its instigator and source of allies.
-            getPawn = base.FlyingPawn;
+            landingPawn = base.FlyingPawn;
             base.RespawnPawn();
-            DoFireExplosion(base.Position, getPawn, 60, 8f, 0.9f);
+            DoFireExplosion(base.Position, landingPawn, 60, 8f, 0.9f);
         }
 
         private static void DoFireExplosion(IntVec3 center, Pawn pawn, int damageAmount, float radius, float chanceToStartFire)
